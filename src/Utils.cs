@@ -1,3 +1,4 @@
+using InstGlobal.UserAuth;
 using InstInterface;
 using Microsoft.Win32;
 using System;
@@ -11,7 +12,7 @@ namespace SupportLib
 {
 	public static class Utils
 	{
-		public static ErrCode ToErrCode(string errorText)
+		public static ErrCode ToErrCode(this string errorText)
 		{
 			// The text is trimmed and lowercased before matching, so it is compared against
 			// lowercase case labels. A null errorText throws here.
@@ -77,7 +78,7 @@ namespace SupportLib
 			return result;
 		}
 
-		public static string HashString(string value)
+		public static string HashString(this string value)
 		{
 			MD5CryptoServiceProvider x = new MD5CryptoServiceProvider();
 			// ASCII encoding turns each non-ASCII character into '?', so strings that differ only

@@ -7,6 +7,7 @@ using System.Net.NetworkInformation;
 using System.Security.Authentication;
 using System.Text;
 using System.Xml;
+using InstGlobal.UserAuth;
 using InstInterface;
 using InstUniPacker;
 
@@ -1170,9 +1171,28 @@ namespace SupportLib
             }
         }
 
+        /// <summary>
+        /// Отправить сообщение об ошибке. Any failure is only logged.
+        /// </summary>
         public void ReportBug(string login, string pass, string message)
         {
-            
+            try
+            {
+                NeedTraceLogger(WebServiceFunctionsSupportLibResource.ReportBug);
+
+                Dictionary<string, string> valuesToSend = new Dictionary<string, string>
+                {
+                    { WebServiceFunctionsSupportLibResource.login_Name, login },
+                    { WebServiceFunctionsSupportLibResource.pass_Name, pass },
+                    { WebServiceFunctionsSupportLibResource.message_Name, message }
+                };
+                Tuple<bool, string> tuple = SendRequests(WebServiceFunctionsSupportLibResource.ReportBug_php, valuesToSend).Result;
+                NeedTraceLogger(WebServiceFunctionsSupportLibResource.response + tuple.Item2);
+            }
+            catch (Exception e)
+            {
+                Logger.Write(WebServiceFunctionsSupportLibResource.ErrorReportBug, e);
+            }
         }
 
         /// <summary>

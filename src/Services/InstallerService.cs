@@ -157,7 +157,7 @@ namespace SupportLib.Services
                 thePipe = CreateNamedPipe(pipeName, 3u, 0, 1, 16384u, 16384u, 0, IntPtr.Zero);
                 shouldStop = false;
 
-                while (thePipe != IntPtr.Zero || !shouldStop)
+                while (thePipe != IntPtr.Zero && !shouldStop)
                 {
                     if (!ConnectNamedPipe(thePipe, IntPtr.Zero) && GetLastError() != 535)
                     {

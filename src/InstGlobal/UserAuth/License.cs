@@ -1,0 +1,10 @@
+namespace InstGlobal.UserAuth
+{
+    /// <summary>
+    /// Содержимое лицензионного файла
+    /// </summary>
+    public class License
+    {
+        public byte[] Content { get; set; }
+    }
+}
