@@ -3,7 +3,7 @@
 # against the licence server stand-in. Usage: bash tests/run.sh
 set -eu
 cd "$(dirname "$0")/.."
-command -v mono >/dev/null || { apt-get update && apt-get install -y mono-devel; }
+command -v mono >/dev/null || { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y mono-devel; }
 dotnet build tests/SupportLib.Tests.csproj -nologo
 out=tests/bin/Debug/net48
 gcc -shared -fPIC -o "$out/libkernel32.so" stubs/kernel32/kernel32.c

@@ -3,7 +3,7 @@
 # http_proxy pointing at it, then stops it. Usage: bash stubs/LicenseServer/run.sh COMMAND...
 set -eu
 here=$(cd "$(dirname "$0")" && pwd)
-command -v mono >/dev/null || { apt-get update && apt-get install -y mono-devel; }
+command -v mono >/dev/null || { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y mono-devel; }
 dotnet build "$here/LicenseServer.csproj" -nologo -v q >/dev/null
 port=${LICENSE_SERVER_PORT:-18080}
 mono "$here/bin/Debug/net48/LicenseServer.exe" "$port" > "${TMPDIR:-/tmp}/license-server.log" 2>&1 &
