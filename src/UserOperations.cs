@@ -128,8 +128,8 @@ namespace SupportLib
                 var createdFile = string.Empty;
                 int maxWaitFileTime = 300;
                 // The directory is polled once a second, 300 times, for about five minutes in
-                // total. The first *.data file found is used, even if the generator is still
-                // writing it.
+                // total. Once a *.data file is found, the generator is given the rest of that
+                // time to finish writing it and exit.
                 for (var i = 0; i < maxWaitFileTime; i++)
                 {
                     System.Threading.Thread.Sleep(1000);
@@ -137,6 +137,7 @@ namespace SupportLib
                     if (filesExtInWorkingDir.Count > 0)
                     {
                         createdFile = filesExtInWorkingDir[0];
+                        p?.WaitForExit((maxWaitFileTime - i) * 1000);
                         break;
                     }
                 }
@@ -168,6 +169,7 @@ namespace SupportLib
                 Logger.Write(Obfuscate.s("Ошибка при создании файла хардов! = ") + ex, ex);
             }
 
+            p?.Dispose();
             // Always invoked. An empty string means no hardware file was produced; details go only
             // to the log.
             CreateHardwareFileDone?.Invoke(base64Content);

@@ -106,17 +106,17 @@ namespace SupportLib
 			{
 				Logger.Write(string.Empty, intrError);
 				// When the Windows FIPS policy is enforced, the MD5 provider throws
-				// InvalidOperationException. The policy value under HKLM is then reset to 0 and
-				// the hash is tried once more. Opening that key for writing needs administrative
-				// rights.
+				// InvalidOperationException. The policy value under HKLM is only read, never
+				// changed, and when it is set the hash is tried once more.
 				if (intrError.Message.Contains("This implementation is not part of the Windows Platform FIPS"))
 				{
-					RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Lsa", true);
+					RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Lsa");
 					if (key != null)
 					{
-						if ((int) key.GetValue("FIPSAlgorithmPolicy") != 0)
+						var policy = key.GetValue("FIPSAlgorithmPolicy") as int? ?? 0;
+						key.Close();
+						if (policy != 0)
 						{
-							key.SetValue("FIPSAlgorithmPolicy", 0);
 							try
 							{
 								HashString("tes");
@@ -356,6 +356,7 @@ namespace SupportLib
 						Locale = (string)key2.GetValue("Locale"),
 						InstallDir = (string)key2.GetValue("InstallDir")
 					};
+					key2.Close();
 					products.Add(desc);
 				}
 				key.Close();

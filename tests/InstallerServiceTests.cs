@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
@@ -42,6 +43,11 @@ namespace SupportLib.Tests
             {
                 InstallerService.Instance.Init();
                 Thread.Sleep(500);
+                // A second server finds the pipe name taken; it must end, not spin on the failed handle.
+                InstallerService.Instance.Init();
+                TimeSpan cpu = Process.GetCurrentProcess().TotalProcessorTime;
+                Thread.Sleep(1000);
+                Assert.True(Process.GetCurrentProcess().TotalProcessorTime - cpu < TimeSpan.FromMilliseconds(500));
                 using (Socket client = Connect())
                 {
                     Assert.Equal(string.Empty, Ask(client, "InsertEmail,,user@example.com"));
@@ -62,14 +68,11 @@ namespace SupportLib.Tests
                 Assert.True(gotCommand.WaitOne(3000));
                 Assert.Equal(InstallerServiceCommand.Finish, received[1].Command);
 
-                // The server stops after the client it is serving when Close is called.
+                // The server stops after the client it is serving when Close is called, and the pipe is gone.
                 InstallerService.Instance.Close();
                 Connect().Close();
                 Thread.Sleep(500);
-                using (Socket late = Connect())
-                {
-                    Assert.Throws<SocketException>(() => Ask(late, "status-executed"));
-                }
+                Assert.Throws<SocketException>(() => Connect());
             }
             finally
             {

@@ -11,7 +11,7 @@ namespace SupportLib.Services
 {
     public class InstallerService
     {
-        static bool shouldStop = false;
+        static volatile bool shouldStop = false;
 
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern IntPtr CreateNamedPipe(
@@ -51,6 +51,9 @@ namespace SupportLib.Services
 
         [DllImport("kernel32.dll", SetLastError = true)]
         static extern bool DisconnectNamedPipe(IntPtr hNamedPipe);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        static extern bool CloseHandle(IntPtr hObject);
 
         [DllImport("kernel32.dll", SetLastError = true)]
         static extern uint GetLastError();
@@ -99,6 +102,7 @@ namespace SupportLib.Services
 
         public void Init()
         {
+            shouldStop = false;
             new Thread(new ThreadStart(ThreadFunction)).Start();
         }
 
@@ -155,9 +159,8 @@ namespace SupportLib.Services
                 string command;
 
                 thePipe = CreateNamedPipe(pipeName, 3u, 0, 1, 16384u, 16384u, 0, IntPtr.Zero);
-                shouldStop = false;
 
-                while (thePipe != IntPtr.Zero && !shouldStop)
+                while (thePipe != new IntPtr(-1) && !shouldStop)
                 {
                     if (!ConnectNamedPipe(thePipe, IntPtr.Zero) && GetLastError() != 535)
                     {
@@ -200,8 +203,11 @@ namespace SupportLib.Services
                     }
                 }
 
-                if (thePipe != IntPtr.Zero)
+                if (thePipe != new IntPtr(-1))
+                {
                     DisconnectNamedPipe(thePipe);
+                    CloseHandle(thePipe);
+                }
             }
             catch (Exception ex)
             {

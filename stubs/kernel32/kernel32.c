@@ -13,14 +13,21 @@
 #include <sys/un.h>
 #include <unistd.h>
 
+#define ERROR_INVALID_HANDLE 6
 #define ERROR_BROKEN_PIPE 109
+#define ERROR_PIPE_BUSY 231
+#define INVALID_HANDLE_VALUE ((void *)-1)
 
-typedef struct
+typedef struct pipe
 {
     int listener;
     int client;
+    char path[sizeof ((struct sockaddr_un *)0)->sun_path];
+    struct pipe *next;
 } pipe_t;
 
+/* Pipes not yet closed with CloseHandle; each holds its name, as one instance does on Windows. */
+static pipe_t *pipes;
 static uint32_t last_error;
 
 static int fail(uint32_t error)
@@ -38,6 +45,12 @@ void *CreateNamedPipe(const char *name, uint32_t open_mode, uint32_t pipe_mode, 
     pipe_t *pipe;
 
     snprintf(address.sun_path, sizeof address.sun_path, "%s/%s", tmp && *tmp ? tmp : "/tmp", part ? part + 1 : name);
+    for (pipe = pipes; pipe; pipe = pipe->next)
+        if (strcmp(pipe->path, address.sun_path) == 0)
+        {
+            last_error = ERROR_PIPE_BUSY;
+            return INVALID_HANDLE_VALUE;
+        }
     unlink(address.sun_path);
     pipe = malloc(sizeof *pipe);
     pipe->client = -1;
@@ -49,13 +62,18 @@ void *CreateNamedPipe(const char *name, uint32_t open_mode, uint32_t pipe_mode, 
         if (pipe->listener >= 0)
             close(pipe->listener);
         free(pipe);
-        return NULL;
+        return INVALID_HANDLE_VALUE;
     }
+    strcpy(pipe->path, address.sun_path);
+    pipe->next = pipes;
+    pipes = pipe;
     return pipe;
 }
 
 int ConnectNamedPipe(pipe_t *pipe, void *overlapped)
 {
+    if (pipe == INVALID_HANDLE_VALUE)
+        return fail(ERROR_INVALID_HANDLE);
     if (pipe->client >= 0)
         close(pipe->client);
     pipe->client = accept(pipe->listener, NULL, NULL);
@@ -87,9 +105,27 @@ int FlushFileBuffers(pipe_t *pipe)
 
 int DisconnectNamedPipe(pipe_t *pipe)
 {
+    if (pipe == INVALID_HANDLE_VALUE)
+        return fail(ERROR_INVALID_HANDLE);
     if (pipe->client >= 0)
         close(pipe->client);
     pipe->client = -1;
+    return 1;
+}
+
+int CloseHandle(pipe_t *pipe)
+{
+    pipe_t **link = &pipes;
+
+    while (*link && *link != pipe)
+        link = &(*link)->next;
+    if (!*link)
+        return fail(ERROR_INVALID_HANDLE);
+    *link = pipe->next;
+    DisconnectNamedPipe(pipe);
+    close(pipe->listener);
+    unlink(pipe->path);
+    free(pipe);
     return 1;
 }
 
