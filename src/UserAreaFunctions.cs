@@ -88,11 +88,7 @@ namespace SupportLib
         {
             get
             {
-                if (m_Instance == null)
-                {
-                    m_Instance = new UserAreaFunctions();
-                }
-                else if (!m_Instance.Initialized)
+                if (m_Instance == null || !m_Instance.Initialized)
                 {
                     m_Instance = new UserAreaFunctions();
                 }
@@ -326,7 +322,6 @@ namespace SupportLib
                         }
                     }
                 }
-                resDic.Clear();
             }
         }
 
@@ -698,9 +693,7 @@ namespace SupportLib
         {
             // Returns the raw web service reply with no parsing; error text reaches callers as if
             // it were a key.
-            var result = m_WebService.GetProxifierLicenseKey(login, pass, sale).Result;
-            return result;
-
+            return m_WebService.GetProxifierLicenseKey(login, pass, sale).Result;
         }
 
         /// <summary>

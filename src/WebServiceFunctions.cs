@@ -116,7 +116,7 @@ namespace SupportLib
             {
                 // All setup failures end here, including the missing-localization and no-server
                 // cases. The message is logged and the method returns normally.
-                Logger.Write(string.Format(WebServiceFunctionsSupportLibResource.Exception), ex);
+                Logger.Write(WebServiceFunctionsSupportLibResource.Exception, ex);
                 Initialized = false;
             }
         }
@@ -276,20 +276,16 @@ namespace SupportLib
         /// <returns>Флаг корректности и данные ответа на запрос.</returns>
         private async System.Threading.Tasks.Task<Tuple<bool, string>> SendRequests(string webMethodName, Dictionary<string, string> valuesToSend)
         {
-            HttpRequestMessage request;
+            // Each pair is written as key, Separator, value, and the pairs are joined with
+            // Separator3. The values are inserted as given, with no escaping at this point.
+            IEnumerable<string> list = valuesToSend.Select(q => q.Key + WebServiceFunctionsSupportLibResource.Separator + q.Value);
+            StringContent content = new StringContent(string.Join(WebServiceFunctionsSupportLibResource.Separator3, list), Encoding.UTF8, WebServiceFunctionsSupportLibResource.Application_x_www_form_urlencoded);
+
+            HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, webMethodName)
             {
-                // Each pair is written as key, Separator, value, and the pairs are joined with
-                // Separator3. The values are inserted as given, with no escaping at this point.
-                IEnumerable<string> list = valuesToSend.Select(q => q.Key + WebServiceFunctionsSupportLibResource.Separator + q.Value);
-                StringContent content = new StringContent(string.Join(WebServiceFunctionsSupportLibResource.Separator3, list), Encoding.UTF8, WebServiceFunctionsSupportLibResource.Application_x_www_form_urlencoded);
+                Content = content
+            };
 
-                request = new HttpRequestMessage(HttpMethod.Post, webMethodName)
-                {
-                    Content = content
-                };
-            }
-
-            bool isSuccessStatusCode;
             // The request and the response are both disposed when this block ends, including when
             // the 403 throw below leaves it.
             using (request)
@@ -297,17 +293,13 @@ namespace SupportLib
             {
                 NeedTraceLogger(string.Format(WebServiceFunctionsSupportLibResource.Resp_StatusCode, resp.StatusCode));
 
-                // The two negations cancel out, so the value returned is exactly
-                // resp.IsSuccessStatusCode.
-                isSuccessStatusCode = !resp.IsSuccessStatusCode;
+                bool isSuccessStatusCode = resp.IsSuccessStatusCode;
                 if (resp.StatusCode == HttpStatusCode.Forbidden)
                 {
                     // Thrown before the body is read, so a 403 body is never returned to the
                     // caller.
                     throw new AuthenticationException(WebServiceFunctionsSupportLibResource.Forbidden_Status_with_403_code);
                 }
-
-                isSuccessStatusCode = !isSuccessStatusCode;
 
                 string respContent = await resp.Content.ReadAsStringAsync();
 
@@ -718,7 +710,7 @@ namespace SupportLib
             }
             catch (Exception e)
             {
-                Logger.Write(string.Format(WebServiceFunctionsSupportLibResource.ErrorResult3), e);
+                Logger.Write(WebServiceFunctionsSupportLibResource.ErrorResult3, e);
                 return WebServiceFunctionsSupportLibResource.ResultException;
             }
             finally

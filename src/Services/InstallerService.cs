@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using InstInterface;
 using InstUniPacker;
 using System.Security.Cryptography;
-using SupportLib.Services;
 
 namespace SupportLib.Services
 {
@@ -218,7 +217,7 @@ namespace SupportLib.Services
         static void WriteToPipe(IntPtr thePipe, string str)
         {
             uint bytesWritten = 0;
-            byte[] bytesOut = Encoding.Default.GetBytes(string.Format("{0}" + "\n", str).ToCharArray());
+            byte[] bytesOut = Encoding.Default.GetBytes(str + "\n");
 
             if (!WriteFile(thePipe, bytesOut, (uint)bytesOut.Length, ref bytesWritten, IntPtr.Zero))
             {
