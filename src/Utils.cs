@@ -16,18 +16,18 @@ namespace SupportLib
 		{
 			// The text is trimmed and lowercased before matching, so it is compared against
 			// lowercase case labels. A null errorText throws here.
-			var didTrim = errorText.Trim().ToLower();
-			if (didTrim != string.Empty)
+			var trimmedText = errorText.Trim().ToLower();
+			if (trimmedText != string.Empty)
 			{
-				UserAreaFunctions.Instance.ReportBug(didTrim);
+				UserAreaFunctions.Instance.ReportBug(trimmedText);
 			}
-			string errorTextFixed = didTrim;
-			if (didTrim != string.Empty)
+			string errorTextFixed = trimmedText;
+			if (trimmedText != string.Empty)
 			{
 				// Only the text before the first '\r' is kept. Every character except letters,
 				// digits, whitespace, '-', '\'' and '"' is then dropped. For example, "No such
 				// user.\r\n" becomes "no such user".
-				var splitted = didTrim.Split('\r');
+				var splitted = trimmedText.Split('\r');
 				errorTextFixed = splitted[0];
 				errorTextFixed = new string(errorTextFixed.Where(c => c.Equals('-') || Char.IsLetterOrDigit(c) || Char.IsWhiteSpace(c) || c == '\'' || c == '"').ToArray());
 			}
@@ -80,17 +80,17 @@ namespace SupportLib
 
 		public static string HashString(this string value)
 		{
-			MD5CryptoServiceProvider x = new MD5CryptoServiceProvider();
+			MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
 			// ASCII encoding turns each non-ASCII character into '?', so strings that differ only
 			// in those characters hash the same.
 			byte[] data = Encoding.ASCII.GetBytes(value);
-			data = x.ComputeHash(data);
+			data = md5.ComputeHash(data);
 			string ret = string.Empty;
 			for (int i = 0; i < data.Length; i++)
 			{
 				// Each byte becomes two lowercase hex digits, so the 16-byte MD5 digest gives a
 				// 32-character string.
-				ret += data[i].ToString("x2").ToLower();
+				ret += data[i].ToString("x2");
 			}
 			return ret;
 		}
@@ -178,11 +178,11 @@ namespace SupportLib
 										// The file holds pairs of lines: a path, then its kind,
 										// where "D" means a directory and anything else means a
 										// file. Only path lines containing ":\" are used.
-										for (int architem = 0; architem < lines.Length; architem += 2)
+										for (int lineIndex = 0; lineIndex < lines.Length; lineIndex += 2)
 										{
-											if (lines[architem].Contains(@":\"))
+											if (lines[lineIndex].Contains(@":\"))
 											{
-												resignTarget.Add(lines[architem + 1] == "D" ? (FileSystemInfo)new DirectoryInfo(lines[architem]) : new FileInfo(lines[architem]));
+												resignTarget.Add(lines[lineIndex + 1] == "D" ? (FileSystemInfo)new DirectoryInfo(lines[lineIndex]) : new FileInfo(lines[lineIndex]));
 											}
 										}
 									}
