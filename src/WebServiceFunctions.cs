@@ -406,7 +406,7 @@ namespace SupportLib
                     return WebServiceFunctionsSupportLibResource.ErrorResult;
                 }
 
-                NeedTraceLogger(WebServiceFunctionsSupportLibResource.RESULT + result.InnerText);
+                NeedTraceLogger(WebServiceFunctionsSupportLibResource.response + result.InnerText);
                 return result.InnerText;
             }
             catch (AuthenticationException e)
@@ -582,7 +582,7 @@ namespace SupportLib
             try
             {
                 NeedTraceLogger(WebServiceFunctionsSupportLibResource.GetSaleForUser);
-                NeedTraceLogger(WebServiceFunctionsSupportLibResource.Login + login + WebServiceFunctionsSupportLibResource.ProviderNo + productTypeID +
+                NeedTraceLogger(WebServiceFunctionsSupportLibResource.login + login + WebServiceFunctionsSupportLibResource.ProviderNo + productTypeID +
                          WebServiceFunctionsSupportLibResource.Separator2 + locale + WebServiceFunctionsSupportLibResource.Version + version + WebServiceFunctionsSupportLibResource.SupportLibVer + supportLibVersion);
 
                 string webMethdodName = WebServiceFunctionsSupportLibResource.GetSale_php;
