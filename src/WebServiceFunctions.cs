@@ -377,7 +377,7 @@ namespace SupportLib
         {
             try
             {
-                NeedTraceLogger(WebServiceFunctionsSupportLibResource.Try);
+                NeedTraceLogger(WebServiceFunctionsSupportLibResource.ResolveUserLogin);
                 NeedTraceLogger(WebServiceFunctionsSupportLibResource.logins + login);
 
                 string webMethdodName = WebServiceFunctionsSupportLibResource.GetUserID_php;
@@ -421,7 +421,7 @@ namespace SupportLib
             }
             finally
             {
-                NeedTraceLogger(WebServiceFunctionsSupportLibResource.Finish);
+                NeedTraceLogger(WebServiceFunctionsSupportLibResource.FinishResolveUserLogin);
             }
         }
 
@@ -485,7 +485,7 @@ namespace SupportLib
             }
             finally
             {
-                NeedTraceLogger(WebServiceFunctionsSupportLibResource.Finish2);
+                NeedTraceLogger(WebServiceFunctionsSupportLibResource.FinishRegisterDemoUser);
             }
         }
 
@@ -500,7 +500,7 @@ namespace SupportLib
         {
             try
             {
-                NeedTraceLogger(WebServiceFunctionsSupportLibResource.TryHardwareStatus);
+                NeedTraceLogger(WebServiceFunctionsSupportLibResource.GetPurchasedProducts);
                 NeedTraceLogger(WebServiceFunctionsSupportLibResource.clientID + login);
 
                 string webMethdodName = WebServiceFunctionsSupportLibResource.GetPurchasedProducts_php;
@@ -562,7 +562,7 @@ namespace SupportLib
             }
             finally
             {
-                NeedTraceLogger(WebServiceFunctionsSupportLibResource.Success2);
+                NeedTraceLogger(WebServiceFunctionsSupportLibResource.FinishGetPurchasedProducts);
             }
         }
 
@@ -625,7 +625,7 @@ namespace SupportLib
                     throw new Exception(WebServiceFunctionsSupportLibResource.PARSED_DATA_INVALID);
                 }
 
-                NeedTraceLogger(WebServiceFunctionsSupportLibResource.ResultsIsNull3 + parsedData.DecriptionResult);
+                NeedTraceLogger(WebServiceFunctionsSupportLibResource.responseGetSaleForUser + parsedData.DecriptionResult);
 
                 return parsedData.DecriptionResult;
             }
@@ -659,7 +659,7 @@ namespace SupportLib
             try
             {
                 NeedTraceLogger(WebServiceFunctionsSupportLibResource.AddHardware);
-                NeedTraceLogger(string.Format(WebServiceFunctionsSupportLibResource.ProductType_Name2, login, saleId, computerName, base64HardwareIdFile.Length));
+                NeedTraceLogger(string.Format(WebServiceFunctionsSupportLibResource.AddHardwareParams, login, saleId, computerName, base64HardwareIdFile.Length));
 
                 string webMethdodName = WebServiceFunctionsSupportLibResource.AddHardware_php;
 
@@ -715,7 +715,7 @@ namespace SupportLib
             }
             finally
             {
-                NeedTraceLogger(WebServiceFunctionsSupportLibResource.FinsihHardware);
+                NeedTraceLogger(WebServiceFunctionsSupportLibResource.FinishAddHardware);
             }
         }
 
@@ -734,7 +734,7 @@ namespace SupportLib
             {
                 NeedTraceLogger(WebServiceFunctionsSupportLibResource.GetHardwareId);
                 // Only the length of the hardware file goes to the trace.
-                NeedTraceLogger(string.Format(WebServiceFunctionsSupportLibResource.Login2, login, saleId, base64HardwareIdFile.Length));
+                NeedTraceLogger(string.Format(WebServiceFunctionsSupportLibResource.GetHardwareIdParams, login, saleId, base64HardwareIdFile.Length));
 
                 string webMethdodName = WebServiceFunctionsSupportLibResource.GetHardwareId_php;
 
@@ -789,7 +789,7 @@ namespace SupportLib
             }
             finally
             {
-                NeedTraceLogger(WebServiceFunctionsSupportLibResource.FinishHardware);
+                NeedTraceLogger(WebServiceFunctionsSupportLibResource.FinishGetHardwareId);
             }
         }
 
@@ -845,7 +845,7 @@ namespace SupportLib
                     throw new Exception(WebServiceFunctionsSupportLibResource.PARSED_DATA_INVALID);
                 }
 
-                NeedTraceLogger(WebServiceFunctionsSupportLibResource.ResultsIsNull4 + parsedData.DecriptionResult);
+                NeedTraceLogger(WebServiceFunctionsSupportLibResource.responseRemoveHardware + parsedData.DecriptionResult);
 
                 return parsedData.DecriptionResult;
             }
@@ -880,10 +880,10 @@ namespace SupportLib
             try
             {
                 NeedTraceLogger(WebServiceFunctionsSupportLibResource.SetHardwareActivateStatus);
-                NeedTraceLogger(string.Format(WebServiceFunctionsSupportLibResource.ResumesIsNull, login, saleId, hardwareId, needActivateHardware, status));
+                NeedTraceLogger(string.Format(WebServiceFunctionsSupportLibResource.SetHardwareActivateStatusParams, login, saleId, hardwareId, needActivateHardware, status));
                 if (!needActivateHardware)
                 {
-                    return WebServiceFunctionsSupportLibResource.ResumesIsNull5;
+                    return WebServiceFunctionsSupportLibResource.ResultActivationNotNeeded;
                 }
 
                 string webMethdodName = WebServiceFunctionsSupportLibResource.SetHardwareActivateStatus_php;
@@ -924,7 +924,7 @@ namespace SupportLib
                     throw new Exception(WebServiceFunctionsSupportLibResource.PARSED_DATA_INVALID);
                 }
 
-                NeedTraceLogger(WebServiceFunctionsSupportLibResource.ResultsIsNull5 + parsedData.DecriptionResult);
+                NeedTraceLogger(WebServiceFunctionsSupportLibResource.responseSetHardwareActivateStatus + parsedData.DecriptionResult);
 
                 return parsedData.DecriptionResult;
             }
@@ -940,7 +940,7 @@ namespace SupportLib
             }
             finally
             {
-                NeedTraceLogger(WebServiceFunctionsSupportLibResource.FinishSetAndCounter);
+                NeedTraceLogger(WebServiceFunctionsSupportLibResource.FinishSetHardwareActivateStatus);
             }
         }
 

@@ -80,6 +80,12 @@ namespace SupportLib {
             }
         }
         
+        internal static string AddHardwareParams {
+            get {
+                return ResourceManager.GetString("AddHardwareParams", resourceCulture);
+            }
+        }
+        
         internal static string Application_x_www_form_urlencoded {
             get {
                 return ResourceManager.GetString("Application_x_www_form_urlencoded", resourceCulture);
@@ -368,21 +374,15 @@ namespace SupportLib {
             }
         }
         
-        internal static string Finish {
-            get {
-                return ResourceManager.GetString("Finish", resourceCulture);
-            }
-        }
-        
-        internal static string Finish2 {
-            get {
-                return ResourceManager.GetString("Finish2", resourceCulture);
-            }
-        }
-        
         internal static string FinishAddDemoSale {
             get {
                 return ResourceManager.GetString("FinishAddDemoSale", resourceCulture);
+            }
+        }
+        
+        internal static string FinishAddHardware {
+            get {
+                return ResourceManager.GetString("FinishAddHardware", resourceCulture);
             }
         }
         
@@ -392,15 +392,21 @@ namespace SupportLib {
             }
         }
         
-        internal static string FinishGetSaleForUser {
+        internal static string FinishGetHardwareId {
             get {
-                return ResourceManager.GetString("FinishGetSaleForUser", resourceCulture);
+                return ResourceManager.GetString("FinishGetHardwareId", resourceCulture);
             }
         }
         
-        internal static string FinishHardware {
+        internal static string FinishGetPurchasedProducts {
             get {
-                return ResourceManager.GetString("FinishHardware", resourceCulture);
+                return ResourceManager.GetString("FinishGetPurchasedProducts", resourceCulture);
+            }
+        }
+        
+        internal static string FinishGetSaleForUser {
+            get {
+                return ResourceManager.GetString("FinishGetSaleForUser", resourceCulture);
             }
         }
         
@@ -410,21 +416,27 @@ namespace SupportLib {
             }
         }
         
+        internal static string FinishRegisterDemoUser {
+            get {
+                return ResourceManager.GetString("FinishRegisterDemoUser", resourceCulture);
+            }
+        }
+        
         internal static string FinishRemoveHardware {
             get {
                 return ResourceManager.GetString("FinishRemoveHardware", resourceCulture);
             }
         }
         
-        internal static string FinishSetAndCounter {
+        internal static string FinishResolveUserLogin {
             get {
-                return ResourceManager.GetString("FinishSetAndCounter", resourceCulture);
+                return ResourceManager.GetString("FinishResolveUserLogin", resourceCulture);
             }
         }
         
-        internal static string FinsihHardware {
+        internal static string FinishSetHardwareActivateStatus {
             get {
-                return ResourceManager.GetString("FinsihHardware", resourceCulture);
+                return ResourceManager.GetString("FinishSetHardwareActivateStatus", resourceCulture);
             }
         }
         
@@ -446,6 +458,12 @@ namespace SupportLib {
             }
         }
         
+        internal static string GetHardwareIdParams {
+            get {
+                return ResourceManager.GetString("GetHardwareIdParams", resourceCulture);
+            }
+        }
+        
         internal static string GetProxifierLicenseKey {
             get {
                 return ResourceManager.GetString("GetProxifierLicenseKey", resourceCulture);
@@ -455,6 +473,12 @@ namespace SupportLib {
         internal static string GetProxifierLicenseKey_php {
             get {
                 return ResourceManager.GetString("GetProxifierLicenseKey_php", resourceCulture);
+            }
+        }
+        
+        internal static string GetPurchasedProducts {
+            get {
+                return ResourceManager.GetString("GetPurchasedProducts", resourceCulture);
             }
         }
         
@@ -548,12 +572,6 @@ namespace SupportLib {
             }
         }
         
-        internal static string Login2 {
-            get {
-                return ResourceManager.GetString("Login2", resourceCulture);
-            }
-        }
-        
         internal static string logina {
             get {
                 return ResourceManager.GetString("logina", resourceCulture);
@@ -632,12 +650,6 @@ namespace SupportLib {
             }
         }
         
-        internal static string ProductType_Name2 {
-            get {
-                return ResourceManager.GetString("ProductType_Name2", resourceCulture);
-            }
-        }
-        
         internal static string ProviderNo {
             get {
                 return ResourceManager.GetString("ProviderNo", resourceCulture);
@@ -689,6 +701,12 @@ namespace SupportLib {
         internal static string request {
             get {
                 return ResourceManager.GetString("request", resourceCulture);
+            }
+        }
+        
+        internal static string ResolveUserLogin {
+            get {
+                return ResourceManager.GetString("ResolveUserLogin", resourceCulture);
             }
         }
         
@@ -806,6 +824,12 @@ namespace SupportLib {
             }
         }
         
+        internal static string responseGetSaleForUser {
+            get {
+                return ResourceManager.GetString("responseGetSaleForUser", resourceCulture);
+            }
+        }
+        
         internal static string responseProxifier {
             get {
                 return ResourceManager.GetString("responseProxifier", resourceCulture);
@@ -818,6 +842,18 @@ namespace SupportLib {
             }
         }
         
+        internal static string responseRemoveHardware {
+            get {
+                return ResourceManager.GetString("responseRemoveHardware", resourceCulture);
+            }
+        }
+        
+        internal static string responseSetHardwareActivateStatus {
+            get {
+                return ResourceManager.GetString("responseSetHardwareActivateStatus", resourceCulture);
+            }
+        }
+        
         internal static string result {
             get {
                 return ResourceManager.GetString("result", resourceCulture);
@@ -827,6 +863,12 @@ namespace SupportLib {
         internal static string Result_is_Exception {
             get {
                 return ResourceManager.GetString("Result_is_Exception", resourceCulture);
+            }
+        }
+        
+        internal static string ResultActivationNotNeeded {
+            get {
+                return ResourceManager.GetString("ResultActivationNotNeeded", resourceCulture);
             }
         }
         
@@ -854,24 +896,6 @@ namespace SupportLib {
             }
         }
         
-        internal static string ResultsIsNull3 {
-            get {
-                return ResourceManager.GetString("ResultsIsNull3", resourceCulture);
-            }
-        }
-        
-        internal static string ResultsIsNull4 {
-            get {
-                return ResourceManager.GetString("ResultsIsNull4", resourceCulture);
-            }
-        }
-        
-        internal static string ResultsIsNull5 {
-            get {
-                return ResourceManager.GetString("ResultsIsNull5", resourceCulture);
-            }
-        }
-        
         internal static string ResultsIsNullPurchased {
             get {
                 return ResourceManager.GetString("ResultsIsNullPurchased", resourceCulture);
@@ -881,18 +905,6 @@ namespace SupportLib {
         internal static string ResultWebServiceException {
             get {
                 return ResourceManager.GetString("ResultWebServiceException", resourceCulture);
-            }
-        }
-        
-        internal static string ResumesIsNull {
-            get {
-                return ResourceManager.GetString("ResumesIsNull", resourceCulture);
-            }
-        }
-        
-        internal static string ResumesIsNull5 {
-            get {
-                return ResourceManager.GetString("ResumesIsNull5", resourceCulture);
             }
         }
         
@@ -986,15 +998,15 @@ namespace SupportLib {
             }
         }
         
-        internal static string status_Name {
+        internal static string SetHardwareActivateStatusParams {
             get {
-                return ResourceManager.GetString("status_Name", resourceCulture);
+                return ResourceManager.GetString("SetHardwareActivateStatusParams", resourceCulture);
             }
         }
         
-        internal static string Success2 {
+        internal static string status_Name {
             get {
-                return ResourceManager.GetString("Success2", resourceCulture);
+                return ResourceManager.GetString("status_Name", resourceCulture);
             }
         }
         
@@ -1013,18 +1025,6 @@ namespace SupportLib {
         internal static string trace {
             get {
                 return ResourceManager.GetString("trace", resourceCulture);
-            }
-        }
-        
-        internal static string Try {
-            get {
-                return ResourceManager.GetString("Try", resourceCulture);
-            }
-        }
-        
-        internal static string TryHardwareStatus {
-            get {
-                return ResourceManager.GetString("TryHardwareStatus", resourceCulture);
             }
         }
         
